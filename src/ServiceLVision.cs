@@ -39,11 +39,11 @@ namespace ServiceLVision
             file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss")+ " ServiceLVision стартовал");
             file.Flush();
             // On the first run the ini is created with defaults and then read back just below.
-            if (!System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "ServiceLVision.ini"))
+            if (!System.IO.File.Exists(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceLVision.ini")))
             {
                 file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss") + " ServiceLVision.ini не найден");
                 file.Flush();
-                cIni sysSettingsIni = new cIni(AppDomain.CurrentDomain.BaseDirectory + "ServiceLVision.ini");
+                cIni sysSettingsIni = new cIni(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceLVision.ini"));
                 sysSettingsIni.WriteValue("DB", "Database", "SQLEXPRESS");
                 sysSettingsIni.WriteValue("DB", "Server", "localhost");
                 sysSettingsIni.WriteValue("DB", "Path", @"C:\Program Files\Microsoft SQL Server\MSSQL.1\MSSQL\Data\");
@@ -51,7 +51,7 @@ namespace ServiceLVision
                 sysSettingsIni.WriteValue("DB", "Password", "<password>");
                 sysSettingsIni.WriteValue("DB", "Interval", "10000");
             }
-            cIni sysSettingsIni1 = new cIni(AppDomain.CurrentDomain.BaseDirectory + "ServiceLVision.ini");
+            cIni sysSettingsIni1 = new cIni(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceLVision.ini"));
             Database = sysSettingsIni1.ReadValue("DB", "Database", "");
             Server = sysSettingsIni1.ReadValue("DB", "Server", "");
             Path = sysSettingsIni1.ReadValue("DB", "Path", "");
