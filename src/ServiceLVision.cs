@@ -185,12 +185,13 @@ namespace ServiceLVision
                                                         rdr = myCommand.ExecuteReader();
                                                         // An existing order with ISNULL(STATE,0) below 4
                                                         // matches, so a NULL STATE counts as 0. Such a file
-                                                        // is deleted unread, and i stays 0.
+                                                        // is deleted unread, and the scan goes on to the next file.
                                                         if (rdr.Read())
                                                         {
                                                             rdr.Close();
                                                             sr.Close(); // закрытие файла, если заказ уже присутствует в базе
                                                             File.Delete(Path_IN + fl.Name); // Удаление файла, если заказ уже присутствует в базе
+                                                            continue;
                                                         }
                                                         else
                                                         {
@@ -228,9 +229,7 @@ namespace ServiceLVision
                                                         }
 
                                                         // i is above 0 only when the insert above returned a
-                                                        // new identity. A file whose order already existed
-                                                        // also lands in the else branch, so it is logged and
-                                                        // keeps Ready.txt in place.
+                                                        // new identity.
                                                         if (i > 0)
                                                         {
 
