@@ -71,14 +71,17 @@ class Session
 
     public void Run()
     {
-        using (client)
-        using (db)
-            try
-            {
-                for (byte[] message; (message = Receive(out byte type)) != null;)
-                    if (!Handle(type, message)) break;
-            }
-            catch (IOException) { }
+        try
+        {
+            for (byte[] message; (message = Receive(out byte type)) != null;)
+                if (!Handle(type, message)) break;
+        }
+        catch (IOException) { }
+        finally
+        {
+            db?.Dispose();
+            client.Dispose();
+        }
     }
 
     // Reads one message, joining its packets; null once the client has gone.
@@ -86,9 +89,9 @@ class Session
     {
         var message = new MemoryStream();
         byte[] header = new byte[8];
+        type = 0;
         do
         {
-            type = 0;
             if (stream.ReadAtLeast(header, 8, false) < 8) return null;
             type = header[0];
             byte[] data = new byte[(header[2] << 8 | header[3]) - 8];
