@@ -4,7 +4,7 @@ namespace ServiceLVision.Tests;
 
 public class ServiceTests
 {
-    const int Interval = 3000;
+    const int Interval = 4000;
 
     [Fact]
     public void StartWritesDefaultIniAndStopIsLogged()
