@@ -152,7 +152,7 @@ class Session
         try
         {
             if (!File.Exists(file)) throw new FileNotFoundException("Unable to open the physical file \"" + file + "\".");
-            db = new SqliteConnection("Data Source=" + file + ";Mode=ReadWrite");
+            db = new SqliteConnection("Data Source=" + file);
             db.Open();
         }
         catch (Exception e)
@@ -196,7 +196,7 @@ class Session
             }
             Execute(w, (string)values[0].Item2, values.Skip(2), 0xFF);
         }
-        catch (Exception e) when (e is not IOException)
+        catch (Exception e)
         {
             Error(w, 2812, e.Message);
             Done(w, 0xFE, 0x02, 0);
