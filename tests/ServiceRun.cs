@@ -21,7 +21,7 @@ sealed class ServiceRun : IDisposable
     static ServiceRun() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     public string Ini => Path.Combine(Dir, "ServiceLVision.ini");
-    public string Log => File.Exists(Path.Combine(Dir, "ServiceLVision.log")) ? File.ReadAllText(Path.Combine(Dir, "ServiceLVision.log")) : "";
+    public string Log => File.Exists(Dir + "ServiceLVision.log") ? File.ReadAllText(Dir + "ServiceLVision.log") : "";
     string Lock => Path.Combine(Dir, "ServiceLVision.lock");
 
     static string FindRoot()
@@ -85,20 +85,20 @@ sealed class ServiceRun : IDisposable
         }
     }
 
-    /// <summary>Reads rows back from the data file that the stand-in serves.</summary>
-    public List<object[]> Rows(string sql)
+    /// <summary>Reads rows back from the data file that the stand-in serves, each as its values joined by '|'.</summary>
+    public List<string> Rows(string sql)
     {
         using var db = new SqliteConnection("Data Source=" + Dir + "logistic.mdf;Pooling=False");
         db.Open();
         using var command = db.CreateCommand();
         command.CommandText = sql;
         using var reader = command.ExecuteReader();
-        var rows = new List<object[]>();
+        var rows = new List<string>();
         while (reader.Read())
         {
             var row = new object[reader.FieldCount];
             reader.GetValues(row);
-            rows.Add(row);
+            rows.Add(string.Join("|", row));
         }
         return rows;
     }

@@ -56,9 +56,9 @@ public class ServiceTests
             "P-1|ЗАО Берёзка|C2|p1|2026-12-02 00:00:00||||1",
             "RR-1|ИП Иванов|C3|q1|2026-12-03 00:00:00|q2|||2",
             "S-1|ОАО Восток|C4|s1|2026-12-04 00:00:00||||3",
-        }, run.Rows("SELECT INVOICE, CUSTOMER, ID_CUSTOMER, P1, DATE, P2, P3, P4, TYPE FROM ORDERS ORDER BY TYPE").Select(row => string.Join("|", row)));
+        }, run.Rows("SELECT INVOICE, CUSTOMER, ID_CUSTOMER, P1, DATE, P2, P3, P4, TYPE FROM ORDERS ORDER BY TYPE"));
         Assert.Equal(new[] { "R-1|60|1830", "P-1|1|1", "RR-1|1|2", "S-1|1|3" },
-            run.Rows("SELECT INVOICE, COUNT(*), SUM(c.COUNT) FROM ORDERS o JOIN ORDERS_COMM c ON c.ID_ORDERS = o.ID GROUP BY o.ID ORDER BY o.TYPE").Select(row => string.Join("|", row)));
+            run.Rows("SELECT INVOICE, COUNT(*), SUM(c.COUNT) FROM ORDERS o JOIN ORDERS_COMM c ON c.ID_ORDERS = o.ID GROUP BY o.ID ORDER BY o.TYPE"));
     }
 
     [Fact]
@@ -76,10 +76,10 @@ public class ServiceTests
         ServiceRun.Wait(() => !File.Exists(run.Dir + "in/Ready.txt"));
 
         // T1 != 0 stores round(quantity / Weight); T1 = 0 or a code not in COMM, the quantity as written.
-        Assert.Equal(new[] { "A|4", "B|7", "Z|5" }, run.Rows("SELECT CODE, COUNT FROM ORDERS_COMM c JOIN ORDERS o ON c.ID_ORDERS = o.ID WHERE INVOICE = 'NEW' ORDER BY CODE").Select(row => string.Join("|", row)));
+        Assert.Equal(new[] { "A|4", "B|7", "Z|5" }, run.Rows("SELECT CODE, COUNT FROM ORDERS_COMM c JOIN ORDERS o ON c.ID_ORDERS = o.ID WHERE INVOICE = 'NEW' ORDER BY CODE"));
         // An open invoice (STATE below 4, NULL counting as 0) deletes its file and adds no order, with no error; a closed one is imported.
         Assert.DoesNotContain("Ошибка", run.Log);
-        Assert.Equal(new[] { "DONE|2", "NEW|1", "OPEN|1" }, run.Rows("SELECT INVOICE, COUNT(*) FROM ORDERS GROUP BY INVOICE ORDER BY INVOICE").Select(row => string.Join("|", row)));
+        Assert.Equal(new[] { "DONE|2", "NEW|1", "OPEN|1" }, run.Rows("SELECT INVOICE, COUNT(*) FROM ORDERS GROUP BY INVOICE ORDER BY INVOICE"));
         // A short header, or another extension, leaves the file where it is.
         Assert.Equal(new[] { "other.txt", "short.sfo" }, Directory.GetFiles(run.Dir + "in").Select(Path.GetFileName).Order());
 
