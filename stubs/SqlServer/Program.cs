@@ -38,6 +38,7 @@ class Session
     readonly TcpClient client;
     readonly NetworkStream stream;
     SqliteConnection db;
+    long transactions;
 
     public Session(TcpClient client)
     {
@@ -137,6 +138,9 @@ class Session
             case 0x03: // RPC
                 Rpc(message, w);
                 break;
+            case 0x0E: // transaction manager request
+                Transaction(message, w);
+                break;
             default: // attention and anything else: done
                 Done(w, 0xFD, type == 0x06 ? 0x20 : 0, 0);
                 break;
@@ -194,6 +198,7 @@ class Session
                 r.ReadByte();
                 values.Add((name, ReadValue(r)));
             }
+            if (values.Count - 2 > 2100) throw new NotSupportedException("The request has more than the 2100 parameters that a request may have.");
             Execute(w, (string)values[0].Item2, values.Skip(2), 0xFF);
         }
         catch (Exception e)
@@ -203,6 +208,33 @@ class Session
             return;
         }
         Done(w, 0xFE, 0, 0);
+    }
+
+    // Begin (5), commit (7) or rollback (8) of a local transaction, after the request's ALL_HEADERS. The reply's
+    // ENVCHANGE (8, 9 or 10) carries the transaction's 8-byte descriptor as the new value on begin, else as the old.
+    void Transaction(byte[] m, BinaryWriter w)
+    {
+        int request = BitConverter.ToUInt16(m, BitConverter.ToInt32(m, 0));
+        try
+        {
+            using var command = db.CreateCommand();
+            command.CommandText = request switch { 5 => "BEGIN", 7 => "COMMIT", 8 => "ROLLBACK", _ => throw new NotSupportedException("Transaction request " + request + " is not supported.") };
+            command.ExecuteNonQuery();
+        }
+        catch (Exception e)
+        {
+            Error(w, 3902, e.Message);
+            Done(w, 0xFD, 0x02, 0);
+            return;
+        }
+        byte[] descriptor = [8, .. BitConverter.GetBytes(request == 5 ? ++transactions : transactions)];
+        Token(w, 0xE3, t =>
+        {
+            t.Write((byte)(request == 5 ? 8 : request == 7 ? 9 : 10));
+            t.Write(request == 5 ? descriptor : [0]);
+            t.Write(request == 5 ? [0] : descriptor);
+        });
+        Done(w, 0xFD, 0, 0);
     }
 
     // A parameter's TYPE_INFO and value, for the types that the service binds.
