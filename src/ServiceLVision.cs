@@ -35,7 +35,7 @@ namespace ServiceLVision
         protected override void OnStart(string[] args)
         {
             // Открытие лог-файла
-            file = new StreamWriter(new FileStream("ServiceLVision.log", FileMode.Append));
+            file = new StreamWriter(new FileStream(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceLVision.log"), FileMode.Append));
             file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss")+ " ServiceLVision стартовал");
             file.Flush();
             // On the first run the ini is created with defaults and then read back just below.
@@ -84,6 +84,7 @@ namespace ServiceLVision
         /// </summary>
         protected override void OnStop()
         {
+            timer1.Stop();
             // Закрытие лог-файла
             file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss") + " ServiceLVision остановлен");
             file.Flush();
@@ -94,10 +95,11 @@ namespace ServiceLVision
         
         /// <summary>
         /// Elapsed runs on a thread-pool thread and may fire again while a previous scan is still
-        /// running. Both scans then share the conn field.
+        /// running. Such a tick is skipped, so that one scan at a time uses the conn field.
         /// </summary>
         private void timer1_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
+            if (!System.Threading.Monitor.TryEnter(timer1)) return;
             #region Сканирование папки закачки
             string Path_IN ="";
             conn = new SqlConnection(connectionString);
@@ -159,6 +161,7 @@ namespace ServiceLVision
                                             StreamReader sr = new StreamReader(new FileStream(Path_IN + fl.Name, FileMode.Open), Encoding.GetEncoding(1251));
                                             int i = 0;
                                             int count_comm = 0;
+                                            SqlTransaction tr = null;
                                             try
                                             {
                                                 // Чтение из файла первой строки
@@ -199,6 +202,10 @@ namespace ServiceLVision
                                                             rdr.Close();
                                                             // Создание заказа в базе
                                                             myCommand = conn.CreateCommand();
+                                                            // The order and its lines are written in one transaction,
+                                                            // so a file that fails partway leaves no order behind.
+                                                            tr = conn.BeginTransaction();
+                                                            myCommand.Transaction = tr;
                                                             myCommand.CommandText =
                                                                 "insert into ORDERS (INVOICE, CUSTOMER,DATE,ID_CUSTOMER,TYPE,P1,P2,P3,P4) " +
                                                                 "values(@INVOICE,@CUSTOMER,@DATE,@ID_CUSTOMER,@TYPE,@P1,@P2,@P3,@P4); " +
@@ -234,6 +241,7 @@ namespace ServiceLVision
                                                         {
 
                                                             SqlCommand myCommand_in = conn.CreateCommand();
+                                                            myCommand_in.Transaction = tr;
                                                             string quantity;
                                                             myCommand_in.CommandText = "";
                                                             while ((Line = sr.ReadLine()) != null)
@@ -243,7 +251,18 @@ namespace ServiceLVision
                                                                 values = Line.Split('|');
                                                                 if (values.Length == 2)
                                                                 {
+                                                                    // SQL Server takes at most 2100 parameters in a request,
+                                                                    // so a batch of 1000 lines is sent and a new one begun.
+                                                                    if (myCommand_in.Parameters.Count == 2000)
+                                                                    {
+                                                                        myCommand_in.Parameters.Add("@ID_ORDERS", SqlDbType.Int, Convert.ToString(i).Length);
+                                                                        myCommand_in.Parameters["@ID_ORDERS"].Value = Convert.ToString(i);
+                                                                        myCommand_in.ExecuteNonQuery();
+                                                                        myCommand_in = conn.CreateCommand();
+                                                                        myCommand_in.Transaction = tr;
+                                                                    }
                                                                     myCommand = conn.CreateCommand();
+                                                                    myCommand.Transaction = tr;
                                                                     myCommand.CommandText = "SELECT T1,Weight FROM COMM WHERE ID=@ID;";
                                                                     myCommand.Parameters.AddWithValue("@ID", values[0]);
                                                                     rdr = myCommand.ExecuteReader();
@@ -259,10 +278,9 @@ namespace ServiceLVision
                                                                         quantity = values[1];
                                                                     }
                                                                     rdr.Close();
-                                                                    // All lines of one file are added to a single batch
-                                                                    // of inserts, sent in one round trip after the read
-                                                                    // loop. Nothing is written for the lines if reading
-                                                                    // fails partway.
+                                                                    // The lines of one file are added to a batch of
+                                                                    // inserts, sent in one round trip when it is full or
+                                                                    // after the read loop.
                                                                     myCommand_in.CommandText =
                                                                         myCommand_in.CommandText +
                                                                         " insert into ORDERS_COMM (ID_ORDERS,CODE,COUNT)" +
@@ -280,7 +298,7 @@ namespace ServiceLVision
                                                                 // example @CODE0 and @CODE2.
                                                                 count_comm++;
                                                             }
-                                                            if (count_comm > 0 && i > 0)
+                                                            if (myCommand_in.CommandText != "" && i > 0)
                                                             {
                                                                 // One @ID_ORDERS parameter serves every insert in
                                                                 // the batch. It is added last because it is needed
@@ -289,6 +307,7 @@ namespace ServiceLVision
                                                                 myCommand_in.Parameters["@ID_ORDERS"].Value = Convert.ToString(i);
                                                                 myCommand_in.ExecuteNonQuery();
                                                             }
+                                                            tr.Commit();
                                                         }
                                                         else
                                                         {
@@ -314,10 +333,14 @@ namespace ServiceLVision
                                             finally
                                             {
                                                 sr.Close();
+                                                // A reader left open by a failed line is closed, and an
+                                                // order not committed is rolled back.
+                                                rdr.Close();
+                                                if (tr != null) tr.Dispose();
                                             }
 
                                         }
-                                        catch (SqlException ex)
+                                        catch (Exception ex)
                                         {
                                             error = false;
                                             file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss") + " Ошибка при работе с файлом" + fl.Name);
@@ -354,6 +377,7 @@ namespace ServiceLVision
             finally
             {
                 conn.Close();
+                System.Threading.Monitor.Exit(timer1);
             }
             #endregion
         }

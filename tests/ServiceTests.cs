@@ -28,19 +28,20 @@ public class ServiceTests
     }
 
     // A run with the stand-in, SETTINGS.PATH_IN at the run's in/ folder, and an ini that points at its data file.
-    static ServiceRun Importing(string data = "")
+    static ServiceRun Importing(string data = "", int interval = Interval)
     {
         var run = new ServiceRun();
         run.Database($"INSERT INTO SETTINGS (PATH_IN) VALUES ('{run.Dir}in/');\n" + data);
-        run.WriteIni(run.Dir, Interval);
+        run.WriteIni(run.Dir, interval);
         return run;
     }
 
     [Fact]
     public void ImportsEachKindOfOrderFile()
     {
-        using var run = Importing();
-        var lines = Enumerable.Range(1, 60).Select(n => "K" + n + "|" + n);
+        // Ticks far shorter than a scan, which must not overlap it; more lines than SQL Server's 2100 parameters take.
+        using var run = Importing(interval: 100);
+        var lines = Enumerable.Range(1, 1100).Select(n => "K" + n + "|" + n);
         run.WriteOrder("a.rno", new[] { "R-1|ООО Ромашка|C1|r1|2026-12-01|r2|r3|r4" }.Concat(lines).ToArray());
         run.WriteOrder("b.pro", "P-1|ЗАО Берёзка|C2|p1|2026-12-02", "X|1");
         run.WriteOrder("c.rro", "RR-1|ИП Иванов|C3|q1|2026-12-03|q2", "X|2");
@@ -57,7 +58,7 @@ public class ServiceTests
             "RR-1|ИП Иванов|C3|q1|2026-12-03 00:00:00|q2|||2",
             "S-1|ОАО Восток|C4|s1|2026-12-04 00:00:00||||3",
         }, run.Rows("SELECT INVOICE, CUSTOMER, ID_CUSTOMER, P1, DATE, P2, P3, P4, TYPE FROM ORDERS ORDER BY TYPE"));
-        Assert.Equal(new[] { "R-1|60|1830", "P-1|1|1", "RR-1|1|2", "S-1|1|3" },
+        Assert.Equal(new[] { "R-1|1100|605550", "P-1|1|1", "RR-1|1|2", "S-1|1|3" },
             run.Rows("SELECT INVOICE, COUNT(*), SUM(c.COUNT) FROM ORDERS o JOIN ORDERS_COMM c ON c.ID_ORDERS = o.ID GROUP BY o.ID ORDER BY o.TYPE"));
     }
 
@@ -70,6 +71,7 @@ public class ServiceTests
         run.WriteOrder("open.pro", "OPEN|Клиент|C|p|2026-12-01", "A|1");
         run.WriteOrder("done.rro", "DONE|Клиент|C|p|2026-12-01", "A|1");
         run.WriteOrder("short.sfo", "SHORT|Клиент|C|p");
+        run.WriteOrder("blank.sfo", "BLANK|Клиент|C|p|2026-12-01", "");
         run.WriteOrder("other.txt", "OTHER|Клиент|C|p|2026-12-01");
         run.WriteOrder("Ready.txt");
         run.Start();
@@ -79,7 +81,7 @@ public class ServiceTests
         Assert.Equal(new[] { "A|4", "B|7", "Z|5" }, run.Rows("SELECT CODE, COUNT FROM ORDERS_COMM c JOIN ORDERS o ON c.ID_ORDERS = o.ID WHERE INVOICE = 'NEW' ORDER BY CODE"));
         // An open invoice (STATE below 4, NULL counting as 0) deletes its file and adds no order, with no error; a closed one is imported.
         Assert.DoesNotContain("Ошибка", run.Log);
-        Assert.Equal(new[] { "DONE|2", "NEW|1", "OPEN|1" }, run.Rows("SELECT INVOICE, COUNT(*) FROM ORDERS GROUP BY INVOICE ORDER BY INVOICE"));
+        Assert.Equal(new[] { "BLANK|1", "DONE|2", "NEW|1", "OPEN|1" }, run.Rows("SELECT INVOICE, COUNT(*) FROM ORDERS GROUP BY INVOICE ORDER BY INVOICE"));
         // A short header, or another extension, leaves the file where it is.
         Assert.Equal(new[] { "other.txt", "short.sfo" }, Directory.GetFiles(run.Dir + "in").Select(Path.GetFileName).Order());
 
@@ -93,10 +95,18 @@ public class ServiceTests
     [Fact]
     public void ScanErrorsAreLogged()
     {
-        using var run = Importing();
+        using var run = Importing("INSERT INTO COMM (ID, T1, Weight) VALUES ('A', 1, 2.5);");
         run.Start();
         ServiceRun.Wait(() => run.Log.Contains(" Не найдена папка " + run.Dir + "in/"));
+
+        // A file that fails partway is logged and leaves no order behind; it stays, and so does Ready.txt, while the rest go in.
+        run.WriteOrder("bad.rno", "BAD|Клиент|C|p|2026-12-01", "A|5", "A|x");
+        run.WriteOrder("good.pro", "GOOD|Клиент|C|p|2026-12-01", "A|5");
+        run.WriteOrder("Ready.txt");
+        ServiceRun.Wait(() => run.Log.Split(" Ошибка при работе с файломbad.rno").Length >= 3);
         run.Stop();
+        Assert.Equal(new[] { "GOOD" }, run.Rows("SELECT INVOICE FROM ORDERS"));
+        Assert.Equal(new[] { "Ready.txt", "bad.rno" }, Directory.GetFiles(run.Dir + "in").Select(Path.GetFileName).Order(StringComparer.Ordinal));
 
         run.WriteIni(run.Dir + "nowhere/", Interval);
         run.Start();
