@@ -126,7 +126,7 @@ namespace ServiceLVision
                 }
                 if(rdr!=null)
                     rdr.Close();
-                bool error = true;
+                bool noErrors = true;
                 // Проверка существования директорий
                 if (Directory.Exists(Path_IN))
                 {
@@ -312,7 +312,7 @@ namespace ServiceLVision
                                                         else
                                                         {
                                                             // Если не удалось записать в базу заказ, то его файл остается на месте и в лог пишется ошибка
-                                                            error = false;
+                                                            noErrors = false;
                                                             file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss") + " Ошибка при записи данных с файла" + fl.Name);
                                                             file.Flush();
                                                         }
@@ -326,7 +326,7 @@ namespace ServiceLVision
                                             }
                                             catch (SqlException ex)
                                             {
-                                                error = false;
+                                                noErrors = false;
                                                 file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss") + " Ошибка при записи данных с файла" + fl.Name);
                                                 file.Flush();
                                             }
@@ -342,7 +342,7 @@ namespace ServiceLVision
                                         }
                                         catch (Exception ex)
                                         {
-                                            error = false;
+                                            noErrors = false;
                                             file.WriteLine(DateTime.Now.ToString("dd.MM.yy HH:mm:ss") + " Ошибка при работе с файлом" + fl.Name);
                                             file.Flush();
                                         }
@@ -352,7 +352,7 @@ namespace ServiceLVision
                             }
                             // Ready.txt is removed only when no file in this pass failed, so a
                             // failed batch stays marked for the next tick.
-                            if (error) File.Delete(Path_IN + "Ready.txt");
+                            if (noErrors) File.Delete(Path_IN + "Ready.txt");
                         }
 
                     }
