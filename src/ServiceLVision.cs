@@ -159,7 +159,7 @@ namespace ServiceLVision
                                             // Order files are read as Windows-1251 text, with
                                             // fields separated by '|'.
                                             StreamReader sr = new StreamReader(new FileStream(Path_IN + fl.Name, FileMode.Open), Encoding.GetEncoding(1251));
-                                            int i = 0;
+                                            int id_order = 0;
                                             int count_comm = 0;
                                             SqlTransaction tr = null;
                                             try
@@ -232,12 +232,12 @@ namespace ServiceLVision
                                                             myCommand.Parameters.Add("@TYPE", SqlDbType.Int, Convert.ToString(type).Length);
                                                             myCommand.Parameters["@TYPE"].Value = Convert.ToString(type);
 
-                                                            i = Convert.ToInt32(myCommand.ExecuteScalar());
+                                                            id_order = Convert.ToInt32(myCommand.ExecuteScalar());
                                                         }
 
-                                                        // i is above 0 only when the insert above returned a
+                                                        // id_order is above 0 only when the insert above returned a
                                                         // new identity.
-                                                        if (i > 0)
+                                                        if (id_order > 0)
                                                         {
 
                                                             SqlCommand myCommand_in = conn.CreateCommand();
@@ -255,8 +255,8 @@ namespace ServiceLVision
                                                                     // so a batch of 1000 lines is sent and a new one begun.
                                                                     if (myCommand_in.Parameters.Count == 2000)
                                                                     {
-                                                                        myCommand_in.Parameters.Add("@ID_ORDERS", SqlDbType.Int, Convert.ToString(i).Length);
-                                                                        myCommand_in.Parameters["@ID_ORDERS"].Value = Convert.ToString(i);
+                                                                        myCommand_in.Parameters.Add("@ID_ORDERS", SqlDbType.Int, Convert.ToString(id_order).Length);
+                                                                        myCommand_in.Parameters["@ID_ORDERS"].Value = Convert.ToString(id_order);
                                                                         myCommand_in.ExecuteNonQuery();
                                                                         myCommand_in = conn.CreateCommand();
                                                                         myCommand_in.Transaction = tr;
@@ -298,13 +298,13 @@ namespace ServiceLVision
                                                                 // example @CODE0 and @CODE2.
                                                                 count_comm++;
                                                             }
-                                                            if (myCommand_in.CommandText != "" && i > 0)
+                                                            if (myCommand_in.CommandText != "" && id_order > 0)
                                                             {
                                                                 // One @ID_ORDERS parameter serves every insert in
                                                                 // the batch. It is added last because it is needed
                                                                 // only when at least one line exists.
-                                                                myCommand_in.Parameters.Add("@ID_ORDERS", SqlDbType.Int, Convert.ToString(i).Length);
-                                                                myCommand_in.Parameters["@ID_ORDERS"].Value = Convert.ToString(i);
+                                                                myCommand_in.Parameters.Add("@ID_ORDERS", SqlDbType.Int, Convert.ToString(id_order).Length);
+                                                                myCommand_in.Parameters["@ID_ORDERS"].Value = Convert.ToString(id_order);
                                                                 myCommand_in.ExecuteNonQuery();
                                                             }
                                                             tr.Commit();
@@ -321,8 +321,8 @@ namespace ServiceLVision
                                                 sr.Close();
                                                 // The file is removed only after its order and lines
                                                 // were written. A file with fewer than five header
-                                                // fields leaves i at 0 and stays in the folder.
-                                                if (i > 0) File.Delete(Path_IN + fl.Name);
+                                                // fields leaves id_order at 0 and stays in the folder.
+                                                if (id_order > 0) File.Delete(Path_IN + fl.Name);
                                             }
                                             catch (SqlException ex)
                                             {
