@@ -298,7 +298,7 @@ namespace ServiceLVision
                                                                 // example @CODE0 and @CODE2.
                                                                 count_comm++;
                                                             }
-                                                            if (myCommand_in.CommandText != "" && id_order > 0)
+                                                            if (myCommand_in.CommandText != "")
                                                             {
                                                                 // One @ID_ORDERS parameter serves every insert in
                                                                 // the batch. It is added last because it is needed
